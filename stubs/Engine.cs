@@ -281,8 +281,6 @@ namespace UnityEngine
 
         public Vector3 forward => rotation * Vector3.forward;
 
-        public Vector3 right => rotation * Vector3.right;
-
         Vector3 TransformPoint(Vector3 point) => position + rotation * Vector3.Scale(lossyScale, point);
 
         Vector3 InverseTransformPoint(Vector3 point) =>
