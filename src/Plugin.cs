@@ -25,21 +25,21 @@ public class Plugin : BaseUnityPlugin
 
     void Awake()
     {
-        AcceptableValueRange<float> frac = new AcceptableValueRange<float>(0f, 10f);
+        AcceptableValueRange<float> multiplierRange = new AcceptableValueRange<float>(0f, 10f);
         MaxStamina = Config.Bind("Stamina", "MaxStaminaMultiplier", 2f,
-            new ConfigDescription("Multiplier for the mount's max stamina.", frac));
+            new ConfigDescription("Multiplier for the mount's max stamina.", multiplierRange));
         StaminaRegen = Config.Bind("Stamina", "RegenMultiplier", 1.5f,
-            new ConfigDescription("Multiplier for the mount's stamina regeneration (fed and hungry).", frac));
+            new ConfigDescription("Multiplier for the mount's stamina regeneration (fed and hungry).", multiplierRange));
         RunStaminaDrain = Config.Bind("Stamina", "RunDrainMultiplier", 0.5f,
-            new ConfigDescription("Multiplier for stamina used while running. 0 = infinite sprint.", frac));
+            new ConfigDescription("Multiplier for stamina used while running. 0 = infinite sprint.", multiplierRange));
         SwimStaminaDrain = Config.Bind("Stamina", "SwimDrainMultiplier", 0.5f,
-            new ConfigDescription("Multiplier for stamina used while swimming. 0 = never drowns.", frac));
+            new ConfigDescription("Multiplier for stamina used while swimming. 0 = never drowns.", multiplierRange));
         WalkSpeed = Config.Bind("Speed", "WalkSpeedMultiplier", 1.25f,
-            new ConfigDescription("Multiplier for walk/trot speed while ridden.", frac));
+            new ConfigDescription("Multiplier for walk/trot speed while ridden.", multiplierRange));
         RunSpeed = Config.Bind("Speed", "RunSpeedMultiplier", 1.5f,
-            new ConfigDescription("Multiplier for run speed while ridden.", frac));
+            new ConfigDescription("Multiplier for run speed while ridden.", multiplierRange));
         RobotSpeed = Config.Bind("Ironhauler", "RobotSpeedMultiplier", 1.2f,
-            new ConfigDescription("Extra speed multiplier while riding a Lox in Ironhauler (robot) form.", frac));
+            new ConfigDescription("Extra speed multiplier while riding a Lox in Ironhauler (robot) form.", multiplierRange));
         TransformKey = Config.Bind("Ironhauler", "TransformKey",
             new KeyboardShortcut(KeyCode.F9),
             "Toggle robot form on the Lox you ride, or the nearest tamed Lox.");
