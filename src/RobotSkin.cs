@@ -148,14 +148,14 @@ namespace MountTweaks
             // order wins.
             foreach (var t in GetComponentsInChildren<Transform>(true))
                 if (!bones.ContainsKey(t.name)) bones[t.name] = t;
-            Transform B(string n) => bones.TryGetValue(n, out var t) ? t : null;
+            Transform Bone(string n) => bones.TryGetValue(n, out var t) ? t : null;
 
-            var hip = B("Hip");
-            var spine1 = B("spine1");
-            var spine2 = B("Spine2");
-            var neck = B("Neck");
-            var head = B("Head");
-            var attach = B("attachpoint");
+            var hip = Bone("Hip");
+            var spine1 = Bone("spine1");
+            var spine2 = Bone("Spine2");
+            var neck = Bone("Neck");
+            var head = Bone("Head");
+            var attach = Bone("attachpoint");
 
             // Neck and attachpoint are optional; without these four the body geometry cannot be
             // placed. The early return leaves m_active false, so Sync retries Build every poll.
@@ -183,8 +183,7 @@ namespace MountTweaks
                 m_hidden.Add(r);
             }
 
-            var root = transform;
-            Vector3 up = root.up;
+            Vector3 up = transform.up;
 
             // Body geometry derived from the bones: length along hip→spine2, height between belly and spine.
             float span = Mathf.Max(0.5f, Vector3.Distance(hip.position, spine2.position));
@@ -238,8 +237,8 @@ namespace MountTweaks
             // ---- legs: blue segments with flat robot feet ----
             foreach (var side in new[] { "l", "r" })
             {
-                Leg(B("Frontupperleg." + side), B("Frontlowerleg." + side), B("Frontfoot." + side), spine1, bodyRot, span, width);
-                Leg(B("Backupperleg." + side), B("Backlowerleg." + side), B("Backfoot." + side), hip, bodyRot, span, width);
+                Leg(Bone("Frontupperleg." + side), Bone("Frontlowerleg." + side), Bone("Frontfoot." + side), spine1, bodyRot, span, width);
+                Leg(Bone("Backupperleg." + side), Bone("Backlowerleg." + side), Bone("Backfoot." + side), hip, bodyRot, span, width);
             }
 
             // ---- neck + head (facing forward) ----
@@ -264,16 +263,16 @@ namespace MountTweaks
 
         /// <summary>Blue upper and lower leg segments, a flat dark foot, and a wheel with a silver
         /// hub on the body's flank where the leg joins.</summary>
-        void Leg(Transform upper, Transform lower, Transform foot, Transform body, Quaternion bodyRot, float L, float bodyW)
+        void Leg(Transform upper, Transform lower, Transform foot, Transform body, Quaternion bodyRot, float span, float bodyWidth)
         {
             if (!upper || !lower) return;
-            Segment(upper, upper.position, lower.position, 0.22f * L, Blue);
+            Segment(upper, upper.position, lower.position, 0.22f * span, Blue);
             if (foot)
             {
-                Segment(lower, lower.position, foot.position, 0.18f * L, Blue);
+                Segment(lower, lower.position, foot.position, 0.18f * span, Blue);
                 // flat foot
-                Box(foot, foot.position - transform.up * (0.04f * L), transform.rotation,
-                    new Vector3(0.26f * L, 0.1f * L, 0.34f * L), Dark);
+                Box(foot, foot.position - transform.up * (0.04f * span), transform.rotation,
+                    new Vector3(0.26f * span, 0.1f * span, 0.34f * span), Dark);
             }
             // Wheel on the body's flank, level with the upper leg
             var outward = bodyRot * Vector3.right;
@@ -284,13 +283,13 @@ namespace MountTweaks
             var hubBase = body.position + Vector3.Project(upper.position - body.position, along);
             // The hub follows the body bone along the torso but takes the leg's own height.
             hubBase.y = upper.position.y;
-            var sideContact = hubBase + outward * (side * (bodyW * 0.5f + 0.08f * L));
+            var sideContact = hubBase + outward * (side * (bodyWidth * 0.5f + 0.08f * span));
             // Rolling 90° about Z turns the cylinder's long axis sideways, so its flat faces point
             // along the flank.
             var wheelRot = bodyRot * Quaternion.Euler(0f, 0f, 90f);
-            Cyl(body, sideContact, wheelRot, new Vector3(0.5f * L, 0.07f * L, 0.5f * L), Dark);
-            Cyl(body, sideContact + outward * (side * 0.08f * L), wheelRot,
-                new Vector3(0.22f * L, 0.02f * L, 0.22f * L), Silver);
+            Cyl(body, sideContact, wheelRot, new Vector3(0.5f * span, 0.07f * span, 0.5f * span), Dark);
+            Cyl(body, sideContact + outward * (side * 0.08f * span), wheelRot,
+                new Vector3(0.22f * span, 0.02f * span, 0.22f * span), Silver);
         }
 
         void Segment(Transform parent, Vector3 a, Vector3 b, float thickness, Color color)
